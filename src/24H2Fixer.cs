@@ -17,7 +17,7 @@ namespace _24H2Fixer
 
     internal static class FixEngine
     {
-        internal const string PayloadSha256 = "6a4d96ac83989d47d80332e41e627f2607a3b2167e1a5d8e21361136c4424633";
+        internal const string PayloadSha256 = "6c1a9d38c30d8ef5e72d2a7d5921f2c15b0fa521333752884a58a2c69815e97e";
 
         internal static bool NeedsFix(int build)
         {
