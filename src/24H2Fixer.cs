@@ -74,7 +74,7 @@ namespace _24H2Fixer
 
             // The temporary name sits in the target folder so File.Replace and File.Move stay on
             // one volume; the GUID keeps concurrent runs from sharing a file.
-            string temporary = Path.Combine(directory, "esent.dll." + "veltelix-" + Guid.NewGuid().ToString("N") + ".tmp");
+            string temporary = Path.Combine(directory, "esent.dll.veltelix-" + Guid.NewGuid().ToString("N") + ".tmp");
             string backup = null;
             try
             {
